@@ -243,7 +243,7 @@ namespace PriroVan
                 if (setEl.StartsWith("{ParSetStr"))
                 {
                     setPart = setEl.Split(' ');
-                    if (setPart[1] == varName)
+                    if (setPart.ElementAtOrDefault(1) == varName)
                     {
                         outStr = "";
                         for (int cntr = 2; cntr < setPart.Count(); cntr++)
@@ -272,12 +272,12 @@ namespace PriroVan
                 if (setEl.StartsWith("{ParSetInt"))
                 {
                     setPart = setEl.Split(' ');
-                    if (setPart[1] == varName)
+                    if (setPart.ElementAtOrDefault(1) == varName)
                     {
                         outUint = 0;
                         if (setPart[1] == varName)
                         {
-                            outUint = UInt32.Parse(setPart[2]);
+                            UInt32.TryParse(setPart.ElementAtOrDefault(2), out outUint);
                         }
                     }
                 }

@@ -37,6 +37,20 @@ namespace ClassES.Tests
         }
 
         [Fact]
+        public void String2DevSettingsReadsPastBrokenEntries()
+        {
+            deviceSettingsStr settings = device.String2DevSettings(
+                "{ParSetInt pCode 1x}\r\n{ParSetInt rssiChnl -3}\r\n{ParSetInt wdTime}\r\n{ParSetStr}\r\n{ParSetInt}\r\n{ParSetStr f. CPPM}\r\n{ParSetInt fr0 8690}\r\n{ParSetInt fs15");
+
+            Assert.Equal(0u, settings.pairingCode);
+            Assert.Equal(0u, settings.rssiChannel);
+            Assert.Equal(1u, settings.wdTime);
+            Assert.Equal("CPPM", settings.features);
+            Assert.Equal(8690u, settings.freq[0]);
+            Assert.Equal(1000u, settings.fs[15]);
+        }
+
+        [Fact]
         public void GetAllSettingsAsStringLeavesOutVersionAndFs()
         {
             deviceSettingsStr settings = device.String2DevSettings("{ParSetStr v. 1.2}\r\n{ParSetStr f. CPPM}\r\n");
