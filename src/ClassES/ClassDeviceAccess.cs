@@ -12,10 +12,10 @@ namespace PriroVan
         public DevConnectionState conState;
 
         /// <summary>
-        ////// Sends command to device and optionally returns the answer.
+        /// Sends command to device and optionally returns the answer.
         /// </summary>
         /// <param name="cmd">Predefined command.</param>
-        /// /// <param name="flush">Flush device.</param>
+        /// <param name="flush">Flush device.</param>
         /// <returns>answer.</returns>
         public string SendCommand(string cmd, bool flush = true)
         {
@@ -141,7 +141,7 @@ namespace PriroVan
         }
 
         /// <summary>
-        ////// Sends command to read settings from device and get the answer.
+        /// Sends command to read settings from device and get the answer.
         /// </summary>
         /// <returns>answer.</returns>
         public deviceSettingsStr ReadSettingsFromDevice()
