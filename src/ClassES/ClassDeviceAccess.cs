@@ -222,16 +222,12 @@ namespace PriroVan
 
         private string BuildSingleSettingStrStr(string varName, string varValue, string endOfLine)
         {
-            string outStr;
-            outStr = "{ParSetStr " + varName + " " + varValue + "}" + endOfLine;
-            return outStr;
+            return "{ParSetStr " + varName + " " + varValue + "}" + endOfLine;
         }
 
         private string BuildSingleSettingStrInt(string varName, int varValue, string endOfLine)
         {
-            string outStr;
-            outStr = "{ParSetInt " + varName + " " + varValue.ToString() + "}" + endOfLine;
-            return outStr;
+            return "{ParSetInt " + varName + " " + varValue.ToString() + "}" + endOfLine;
         }
 
         private string GetStringFromSettings(string[] setTab, string varName)
@@ -287,9 +283,7 @@ namespace PriroVan
 
         public string[] EnumComPorts()
         {
-            string[] ports = SerialPort.GetPortNames();
-
-            return ports;
+            return SerialPort.GetPortNames();
         }
 
         public Boolean Connect(string portName)
