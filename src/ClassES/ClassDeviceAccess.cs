@@ -270,11 +270,7 @@ namespace PriroVan
                     setPart = setEl.Split(' ');
                     if (setPart.ElementAtOrDefault(1) == varName)
                     {
-                        outUint = 0;
-                        if (setPart[1] == varName)
-                        {
-                            UInt32.TryParse(setPart.ElementAtOrDefault(2), out outUint);
-                        }
+                        UInt32.TryParse(setPart.ElementAtOrDefault(2), out outUint);
                     }
                 }
             }
